@@ -104,7 +104,9 @@ namespace ComponentAce.Compression.Archiver
         }
 
         /// <summary>
-        /// Returns true when the handler chose to ignore the failure and go on.
+        /// Returns true when the handler chose to ignore the failure and go on. The handler gets the
+        /// low word of the error's HRESULT as nativeError (the Win32 error of an I/O failure) and the
+        /// whole HRESULT as errorCode.
         /// </summary>
         protected bool IgnoreFailure(string fileName, ProcessOperation operation, Exception error)
         {
