@@ -23,6 +23,8 @@ namespace Quarerio.TK16L.Common
         string _ident = string.Empty;
 
         static List<ThreadTK> _threadList = new List<ThreadTK>();
+        // One detection at a time: a concurrent one would also move its thread to th.
+        static object _setThreadIdLock = new object();
 
         /// <summary>
         /// The instance is registered before the thread exists. It leaves the list only through
@@ -121,32 +123,35 @@ namespace Quarerio.TK16L.Common
 
         private void SetCurrentThreadId()
         {
-            _threadID = 0;
-            List<THREADENTRY32> threadList0 = new List<THREADENTRY32>();
-            // Snapshots are taken before and after the API.SetProcPermissions call. The thread
-            // whose th32AccessKey moved from the returned old value to th is taken as the current
-            // one.
-            GetProcessThreads(_processID, ref threadList0);
-
-            uint th = 0xFFFF0081;
-            uint oldPermissions = API.SetProcPermissions(th);
-            List<THREADENTRY32> threadList1 = new List<THREADENTRY32>();
-            GetProcessThreads(_processID, ref threadList1);
-            THREADENTRY32 te0 = new THREADENTRY32();
-
-            for (int i = 0; i < threadList1.Count; i++)
+            lock (_setThreadIdLock)
             {
-                if (GetThread(threadList1[i].th32ThreadID, threadList0, out te0) &&
-                    threadList1[i].th32AccessKey == th &&
-                    te0.th32AccessKey == oldPermissions)
-                {
-                    _threadID = threadList1[i].th32ThreadID;
-                    break;
-                }
-            }
+                _threadID = 0;
+                List<THREADENTRY32> threadList0 = new List<THREADENTRY32>();
+                // Snapshots are taken before and after the API.SetProcPermissions call. The thread
+                // whose th32AccessKey moved from the returned old value to th is taken as the current
+                // one.
+                GetProcessThreads(_processID, ref threadList0);
 
-            // The earlier value is passed back even when no thread matched.
-            API.SetProcPermissions(oldPermissions);
+                uint th = 0xFFFF0081;
+                uint oldPermissions = API.SetProcPermissions(th);
+                List<THREADENTRY32> threadList1 = new List<THREADENTRY32>();
+                GetProcessThreads(_processID, ref threadList1);
+                THREADENTRY32 te0 = new THREADENTRY32();
+
+                for (int i = 0; i < threadList1.Count; i++)
+                {
+                    if (GetThread(threadList1[i].th32ThreadID, threadList0, out te0) &&
+                        threadList1[i].th32AccessKey == th &&
+                        te0.th32AccessKey == oldPermissions)
+                    {
+                        _threadID = threadList1[i].th32ThreadID;
+                        break;
+                    }
+                }
+
+                // The earlier value is passed back even when no thread matched.
+                API.SetProcPermissions(oldPermissions);
+            }
         }
 
         private bool GetThread(uint threadID, List<THREADENTRY32> threadList, out THREADENTRY32 threadEntry)
