@@ -425,6 +425,7 @@ namespace Quarerio.TK_16L.Common
             while (API.WaitForSingleObject(hEvent, 5000) != 0)
             {
             }
+            API.CloseHandle(hEvent);
 
             string wdName;
             uint wdPeriod;
@@ -512,10 +513,10 @@ namespace Quarerio.TK_16L.Common
         }
         public static bool RequestToStopWatchdogs(out IntPtr hHandle)
         {
-            // Manual-reset and initially signaled. The caller owns hHandle and must keep it open,
-            // or the named event disappears before Check_For_External_Stop_WatchDogs_Request can
-            // open it.
-            hHandle = API.CreateEvent(IntPtr.Zero, true, true, event_stop_all_watchdogs_name);
+            // Manual-reset and initially non-signaled, so a wait on hHandle returns once the stop
+            // is done. The caller owns hHandle and must keep it open, or the named event
+            // disappears before Check_For_External_Stop_WatchDogs_Request can open it.
+            hHandle = API.CreateEvent(IntPtr.Zero, true, false, event_stop_all_watchdogs_name);
             return (hHandle != IntPtr.Zero);
         }
         /// <summary>
