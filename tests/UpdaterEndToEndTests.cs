@@ -85,11 +85,39 @@ namespace UpdateTKSoftware.Tests
             File.WriteAllText(_registry + "/LocalMachine/platform/values.xml",
                 "<values><value name=\"BSP_version\" type=\"int\">112</value></values>");
             Firmware.Write(Flash + "tkfirmware.CF20.rom", Firmware.Password, ("MANUALUPDATE/launcher.cfg", "cf20"));
+            Firmware.Write(Flash + "tkfirmware.rom", Firmware.Password, ("MANUALUPDATE/launcher.cfg", "older image"));
             Firmware.Write(Flash + "tkfirmware.CF35.rom", Firmware.Password,
                 ZeroZero.Concat(new[] { ("MANUALUPDATE/launcher.cfg", "\\NANDFLASH\\manual.exe") }).ToArray());
             byte[] cf35 = File.ReadAllBytes(Flash + "tkfirmware.CF35.rom");
 
-            // The mode ends by waiting for the controller's reset for ever.
+            RunManualMode();
+
+            Assert.Equal(cf35, File.ReadAllBytes(Flash + "tkfirmware.rom"));
+            Assert.False(File.Exists(Flash + "tkfirmware.CF20.rom"));
+            Assert.False(File.Exists(Flash + "tkfirmware.CF35.rom"));
+            foreach ((string name, string text) in ZeroZero)
+                Assert.Equal(text, Read(name));
+            Assert.Equal("\\NANDFLASH\\manual.exe", Read("launcher.cfg"));
+        }
+
+        [Fact]
+        public void ManualMode_KeepsThePlainImage_WhenNoImageIsNamedForTheBsp()
+        {
+            Firmware.Write(Flash + "tkfirmware.rom", Firmware.Password, ("MANUALUPDATE/launcher.cfg", "\\NANDFLASH\\manual.exe"));
+            byte[] rom = File.ReadAllBytes(Flash + "tkfirmware.rom");
+
+            RunManualMode();
+
+            Assert.Equal(rom, File.ReadAllBytes(Flash + "tkfirmware.rom"));
+            Assert.Equal("\\NANDFLASH\\manual.exe", Read("launcher.cfg"));
+        }
+
+        /// <summary>
+        /// The mode ends by waiting for the controller's reset for ever: this waits for that, then
+        /// ends the process.
+        /// </summary>
+        void RunManualMode()
+        {
             using (Process process = Start(""))
             {
                 for (int i = 0; i < 600 && !Output.Contains("Please Wait") && !process.HasExited; i++)
@@ -99,13 +127,6 @@ namespace UpdateTKSoftware.Tests
                     process.Kill();
                 Assert.True(waiting, Output);
             }
-
-            Assert.Equal(cf35, File.ReadAllBytes(Flash + "tkfirmware.rom"));
-            Assert.False(File.Exists(Flash + "tkfirmware.CF20.rom"));
-            Assert.False(File.Exists(Flash + "tkfirmware.CF35.rom"));
-            foreach ((string name, string text) in ZeroZero)
-                Assert.Equal(text, Read(name));
-            Assert.Equal("\\NANDFLASH\\manual.exe", Read("launcher.cfg"));
         }
 
         [Fact]

@@ -104,6 +104,8 @@ namespace UpdateTKSoftware
         public static extern int WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
         [DllImport("coredll.dll", SetLastError = true)]
         public static extern bool GetExitCodeProcess(IntPtr Handle, out Int32 Wait);
+        [DllImport("coredll.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr hObject);
 
 
         #endregion
@@ -118,6 +120,9 @@ namespace UpdateTKSoftware
             string romFileName = null;
             foreach(string romFile in romFiles){
                 try{
+                    // сам файл прошивки остается, пока его не заменит подходящий
+                    if(String.Compare(Path.GetFileName(romFile), _FirmwareFileName, true) == 0)
+                        continue;
                     if((romFileName != null) || (Path.GetFileNameWithoutExtension(romFile).IndexOf(existProperRom, StringComparison.OrdinalIgnoreCase) <= 0)){
                         // несправные файлы будут удяляться
                         WriteToConsoleAndLog("UniUpdate->Delete file:" + romFile);
@@ -140,6 +145,11 @@ namespace UpdateTKSoftware
             WriteToConsoleAndLog("UniUpdate->Valid romFile:" + romFileName);
 
             try{
+                FileInfo oldRom = new FileInfo(_NandFlashPath + _FirmwareFileName);
+                if(oldRom.Exists){
+                    oldRom.Attributes = FileAttributes.Normal;
+                    oldRom.Delete();
+                }
                 File.Move(romFileName, _NandFlashPath + _FirmwareFileName);
                 WriteToConsoleAndLog("UniUpdate->Rename OK. FileName:" + _NandFlashPath + _FirmwareFileName);
             }catch{
@@ -456,6 +466,8 @@ namespace UpdateTKSoftware
                     _mainWD.Refresh();
                 }
             }
+            CloseHandle(pi.hThread);
+            CloseHandle(pi.hProcess);
             WriteToConsoleAndLog("exit code process got");
             WriteToConsoleAndLog("Script excuting finish");
         }

@@ -1,9 +1,9 @@
 /*
  * Stand-in for the TK-16L controller's coredll.dll (Windows CE), for running the updater under
  * Mono on Linux. Built as libcoredll.so, which Mono loads for DllImport("coredll.dll") from beside
- * the exe or from LD_LIBRARY_PATH. It holds only the two functions the updater calls with no
+ * the exe or from LD_LIBRARY_PATH. It holds only the three functions the updater calls with no
  * Windows CE check: CreateProcess, which runs "cmd.exe /c <script>" as /bin/sh <script> (with '\'
- * turned into '/'), and GetExitCodeProcess.
+ * turned into '/'), GetExitCodeProcess and CloseHandle.
  */
 #include <spawn.h>
 #include <stdint.h>
@@ -74,5 +74,16 @@ int GetExitCodeProcess(void *handle, int32_t *exitCode)
         ended_code = WIFEXITED(status) ? WEXITSTATUS(status) : 128 + WTERMSIG(status);
     }
     *exitCode = ended_code;
+    return 1;
+}
+
+/* Lets go of a process handle from CreateProcess; the thread handle it gives is NULL. */
+int CloseHandle(void *handle)
+{
+    pid_t pid = (pid_t)(intptr_t)handle;
+    if (pid == 0)
+        return 0;
+    if (pid == ended_pid)
+        ended_pid = 0;
     return 1;
 }
