@@ -19,8 +19,8 @@ namespace ComponentAce.Compression.Libs.zlib
             {
                 return 1L;
             }
-            long s1 = adler & unchecked((int)0xffff);
-            long s2 = (adler >> 16) & unchecked((int)0xffff);
+            long s1 = adler & 0xffff;
+            long s2 = (adler >> 16) & 0xffff;
             int k;
             while (len > 0)
             {
@@ -31,37 +31,37 @@ namespace ComponentAce.Compression.Libs.zlib
                 // Sixteen bytes per pass; the tail loop below takes the remaining k.
                 while (k >= 16)
                 {
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
-                    s1 += (buf[index++] & unchecked((int)0xff));
+                    s1 += (buf[index++] & 0xff);
                     s2 += s1;
                     k -= 16;
                 }
@@ -69,7 +69,7 @@ namespace ComponentAce.Compression.Libs.zlib
                 {
                     do
                     {
-                        s1 += (buf[index++] & unchecked((int)0xff));
+                        s1 += (buf[index++] & 0xff);
                         s2 += s1;
                     }
                     while (--k != 0);
