@@ -19,7 +19,7 @@ namespace Quarerio.TK_16L.Common
         /// 60 * 1000 = 60000, passed unchanged to the backend as the period.
         /// </summary>
         public const uint RefreshPeriodDefault = 60 * 1000;
-        private const int _sleepPeriod = (int)1000;
+        private const int _sleepPeriod = 1000;
 
         private static readonly TTK16L_WatchDogAPI _wdApi;
 
@@ -326,7 +326,7 @@ namespace Quarerio.TK_16L.Common
                     // sleep.
                     if (msec < _sleepPeriod)
                     {
-                        Thread.Sleep((int)((long)_sleepPeriod - msec));
+                        Thread.Sleep((int)(_sleepPeriod - msec));
                     }
 
                     // Restarted inside the lock so that concurrent callers queue one period apart.

@@ -81,9 +81,8 @@ namespace Quarerio.TK_16L.Common
             wdas.dwParam = dwParam;
             wdas.dwFlags = 0;
 
-            // The operation selector is passed as nOutBufSize; the literal 0 here matches
-            // WDAPI_CREATE.
-            return KernelLibIoControl(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(wdas), null, 0, ref dwBytesReturned);
+            // The operation selector is passed as nOutBufSize.
+            return KernelLibIoControl(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(wdas), null, WDAPI_CREATE, ref dwBytesReturned);
         }
         internal override IntPtr OpenWatchDogTimer(string pszWatchDogName)
         {
@@ -412,7 +411,7 @@ namespace Quarerio.TK_16L.Common
         {
             // The event name must match the one the driver signals when a watchdog is about to
             // reboot the controller.
-            IntPtr hEvent = API.OpenEvent(STANDARD_RIGHTS_REQUIRED | SYNCHRONIZE | 0x3, false, "TK16L_HAL_REBOOT");
+            IntPtr hEvent = API.OpenEvent(STANDARD_RIGHTS_REQUIRED | SYNCHRONIZE | event_flag_const, false, "TK16L_HAL_REBOOT");
             if (hEvent == IntPtr.Zero || hEvent.ToInt32() == -1)
             {
                 PrvDiagnose.WriteWarning("Driver event open FAIL");
@@ -484,7 +483,7 @@ namespace Quarerio.TK_16L.Common
                                         watchdogs_list[i].CauseSuspend(out string_cause_suspend);
                                     PrvDiagnose.WriteWarning(string.Format("{0} ms before watchdog reset, Name={1}, Period={2}, CauseSuspend={3}, CauseSuspendMessage={4}", resetValue, watchdogs_list[i].Name, watchdogs_list[i].RefreshPeriod, string_cause_suspend, watchdogs_list[i].CauseSuspendMessage));
                                 }
-                                else if (resetValue < (-1000))
+                                else if (resetValue < -1000)
                                 {
                                     PrvDiagnose.WriteError(string.Format("Controller is not reset by watchdog, Name={0}, Period={1} ms, Reset={2}", watchdogs_list[i].Name, watchdogs_list[i].RefreshPeriod, resetValue));
                                     watchdogs_list[i].Stopwatch.Reset();
@@ -499,7 +498,7 @@ namespace Quarerio.TK_16L.Common
         {
             // The event only exists if another process created it through RequestToStopWatchdogs;
             // a zero handle means no stop was requested.
-            IntPtr hEvent = API.OpenEvent(STANDARD_RIGHTS_REQUIRED | SYNCHRONIZE | 0x3, false, event_stop_all_watchdogs_name);
+            IntPtr hEvent = API.OpenEvent(STANDARD_RIGHTS_REQUIRED | SYNCHRONIZE | event_flag_const, false, event_stop_all_watchdogs_name);
             if (hEvent == IntPtr.Zero)
                 return false;
 
