@@ -42,7 +42,7 @@ namespace Quarerio.TK_16L.Common
         /// Same field layout as _WDAPIStruct, but the first field carries a watchdog handle instead
         /// of a marshalled name string.
         /// </summary>
-        struct _WDAPIStruct_2
+        struct _WDAPIHandleStruct
         {
             public IntPtr watchdog;
             public uint dwPeriod;
@@ -55,9 +55,9 @@ namespace Quarerio.TK_16L.Common
         [DllImport("coredll.dll", EntryPoint = "KernelLibIoControl", SetLastError = true)]
         static extern IntPtr KernelLibIoControlCE(IntPtr hLib, uint dwIoControlCode, ref _WDAPIStruct wdas, uint nInBufSize, byte[] lpOutBuf, uint nOutBufSize, ref uint lpBytesReturned);
         [DllImport("coredll.dll", EntryPoint = "KernelLibIoControl", SetLastError = true)]
-        static extern IntPtr KernelLibIoControl2CE(IntPtr hLib, uint dwIoControlCode, ref _WDAPIStruct_2 wdas, uint nInBufSize, byte[] lpOutBuf, uint nOutBufSize, ref uint lpBytesReturned);
+        static extern IntPtr KernelLibIoControlCE(IntPtr hLib, uint dwIoControlCode, ref _WDAPIHandleStruct wdas, uint nInBufSize, byte[] lpOutBuf, uint nOutBufSize, ref uint lpBytesReturned);
         [DllImport("Coredll.dll", EntryPoint = "KernelIoControl")]
-        static extern Int32 KernelIoControl3CE(int dwIoControlCode, IntPtr lpInBuf, int nInBufSize, out IntPtr lpOutBuf, int nOutBufSize, ref int lpBytesReturned);
+        static extern Int32 KernelIoControlCE(int dwIoControlCode, IntPtr lpInBuf, int nInBufSize, out IntPtr lpOutBuf, int nOutBufSize, ref int lpBytesReturned);
         [DllImport("coredll.dll", EntryPoint = "CloseHandle", SetLastError = true)]
         static extern bool CloseHandleCE(IntPtr hObject);
         [DllImport("coredll.dll", EntryPoint = "WaitForSingleObject", SetLastError = true)]
@@ -102,7 +102,7 @@ namespace Quarerio.TK_16L.Common
         }
         internal override bool StartWatchDogTimer(IntPtr hWatchDog)
         {
-            _WDAPIStruct_2 wdas;
+            _WDAPIHandleStruct wdas;
             uint dwBytesReturned = 0;
 
             wdas.watchdog = hWatchDog;
@@ -113,12 +113,12 @@ namespace Quarerio.TK_16L.Common
             wdas.dwFlags = 0;
 
             // Start, stop and refresh send the handle in place of the name pointer, which is why
-            // they use _WDAPIStruct_2. Success is any non-zero return.
-            return IntPtr.Zero != KernelLibIoControl_2(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(wdas), null, WDAPI_START, ref dwBytesReturned);
+            // they use _WDAPIHandleStruct. Success is any non-zero return.
+            return IntPtr.Zero != KernelLibIoControl(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(wdas), null, WDAPI_START, ref dwBytesReturned);
         }
         internal override bool StopWatchDogTimer(IntPtr hWatchDog)
         {
-            _WDAPIStruct_2 wdas;
+            _WDAPIHandleStruct wdas;
             uint dwBytesReturned = 0;
 
             wdas.watchdog = hWatchDog;
@@ -128,11 +128,11 @@ namespace Quarerio.TK_16L.Common
             wdas.dwParam = 0;
             wdas.dwFlags = 0;
 
-            return IntPtr.Zero != KernelLibIoControl_2(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(typeof(_WDAPIStruct)), null, WDAPI_STOP, ref dwBytesReturned);
+            return IntPtr.Zero != KernelLibIoControl(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(typeof(_WDAPIStruct)), null, WDAPI_STOP, ref dwBytesReturned);
         }
         internal override bool RefreshWatchDogTimer(IntPtr hWatchDog)
         {
-            _WDAPIStruct_2 wdas;
+            _WDAPIHandleStruct wdas;
             uint dwBytesReturned = 0;
 
             wdas.watchdog = hWatchDog;
@@ -142,7 +142,7 @@ namespace Quarerio.TK_16L.Common
             wdas.dwParam = 0;
             wdas.dwFlags = 0;
 
-            return IntPtr.Zero != KernelLibIoControl_2(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(typeof(_WDAPIStruct)), null, WDAPI_REFRESH, ref dwBytesReturned);
+            return IntPtr.Zero != KernelLibIoControl(new IntPtr(KMOD_CORE), IOCTL_KLIB_WDOGAPI, ref wdas, (uint)Marshal.SizeOf(typeof(_WDAPIStruct)), null, WDAPI_REFRESH, ref dwBytesReturned);
         }
         internal override bool CloseWatchDogTimer(IntPtr hWatchDog)
         {
@@ -165,17 +165,17 @@ namespace Quarerio.TK_16L.Common
                 return KernelLibIoControlCE(hLib, dwIoControlCode, ref wdas, nInBufSize, lpOutBuf, nOutBufSize, ref lpBytesReturned);
             return IntPtr.Zero;
         }
-        static IntPtr KernelLibIoControl_2(IntPtr hLib, uint dwIoControlCode, ref _WDAPIStruct_2 wdas, uint nInBufSize, byte[] lpOutBuf, uint nOutBufSize, ref uint lpBytesReturned)
+        static IntPtr KernelLibIoControl(IntPtr hLib, uint dwIoControlCode, ref _WDAPIHandleStruct wdas, uint nInBufSize, byte[] lpOutBuf, uint nOutBufSize, ref uint lpBytesReturned)
         {
             if (Environment.OSVersion.Platform == PlatformID.WinCE)
-                return KernelLibIoControl2CE(hLib, dwIoControlCode, ref wdas, nInBufSize, lpOutBuf, nOutBufSize, ref lpBytesReturned);
+                return KernelLibIoControlCE(hLib, dwIoControlCode, ref wdas, nInBufSize, lpOutBuf, nOutBufSize, ref lpBytesReturned);
             return IntPtr.Zero;
         }
-        static Int32 KernelIoControl_3(int dwIoControlCode, IntPtr lpInBuf, int nInBufSize, out IntPtr lpOutBuf, int nOutBufSize, ref int lpBytesReturned)
+        static Int32 KernelIoControl(int dwIoControlCode, IntPtr lpInBuf, int nInBufSize, out IntPtr lpOutBuf, int nOutBufSize, ref int lpBytesReturned)
         {
             lpOutBuf = IntPtr.Zero;
             if (Environment.OSVersion.Platform == PlatformID.WinCE)
-                return KernelIoControl3CE(dwIoControlCode, lpInBuf, nInBufSize, out lpOutBuf, nOutBufSize, ref lpBytesReturned);
+                return KernelIoControlCE(dwIoControlCode, lpInBuf, nInBufSize, out lpOutBuf, nOutBufSize, ref lpBytesReturned);
             return 0;
         }
         static bool CloseHandle(IntPtr hObject)
