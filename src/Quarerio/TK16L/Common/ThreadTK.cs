@@ -23,7 +23,7 @@ namespace Quarerio.TK16L.Common
         string _ident = string.Empty;
 
         static List<ThreadTK> _threadList = new List<ThreadTK>();
-        // One detection at a time: a concurrent one would also move its thread to th.
+        // One detection at a time: a concurrent one would also move its thread to newPermissions.
         static object _setThreadIdLock = new object();
 
         /// <summary>
@@ -126,25 +126,25 @@ namespace Quarerio.TK16L.Common
             lock (_setThreadIdLock)
             {
                 _threadID = 0;
-                List<THREADENTRY32> threadList0 = new List<THREADENTRY32>();
+                List<THREADENTRY32> threadsBefore = new List<THREADENTRY32>();
                 // Snapshots are taken before and after the API.SetProcPermissions call. The thread
-                // whose th32AccessKey moved from the returned old value to th is taken as the current
-                // one.
-                GetProcessThreads(_processID, ref threadList0);
+                // whose th32AccessKey moved from the returned old value to newPermissions is taken
+                // as the current one.
+                GetProcessThreads(_processID, ref threadsBefore);
 
-                uint th = 0xFFFF0081;
-                uint oldPermissions = API.SetProcPermissions(th);
-                List<THREADENTRY32> threadList1 = new List<THREADENTRY32>();
-                GetProcessThreads(_processID, ref threadList1);
-                THREADENTRY32 te0 = new THREADENTRY32();
+                uint newPermissions = 0xFFFF0081;
+                uint oldPermissions = API.SetProcPermissions(newPermissions);
+                List<THREADENTRY32> threadsAfter = new List<THREADENTRY32>();
+                GetProcessThreads(_processID, ref threadsAfter);
+                THREADENTRY32 threadBefore;
 
-                for (int i = 0; i < threadList1.Count; i++)
+                for (int i = 0; i < threadsAfter.Count; i++)
                 {
-                    if (GetThread(threadList1[i].th32ThreadID, threadList0, out te0) &&
-                        threadList1[i].th32AccessKey == th &&
-                        te0.th32AccessKey == oldPermissions)
+                    if (GetThread(threadsAfter[i].th32ThreadID, threadsBefore, out threadBefore) &&
+                        threadsAfter[i].th32AccessKey == newPermissions &&
+                        threadBefore.th32AccessKey == oldPermissions)
                     {
-                        _threadID = threadList1[i].th32ThreadID;
+                        _threadID = threadsAfter[i].th32ThreadID;
                         break;
                     }
                 }

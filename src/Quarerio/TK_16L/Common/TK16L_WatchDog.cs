@@ -153,14 +153,14 @@ namespace Quarerio.TK_16L.Common
         }
         public static TTK16L_WatchDog Open_Existing_Watch_Dog(string WatchDog_Name)
         {
-            IntPtr WatchDog_Handled = OpenWatchDogTimer(WatchDog_Name);
-            if (WatchDog_Handled == IntPtr.Zero)
+            IntPtr WatchDog_Handle = OpenWatchDogTimer(WatchDog_Name);
+            if (WatchDog_Handle == IntPtr.Zero)
             {
                 return null;
             }
             return new TTK16L_WatchDog
             {
-                handle_Watchdog = WatchDog_Handled
+                handle_Watchdog = WatchDog_Handle
             };
         }
         public static TTK16L_WatchDog Open_Existing_Watch_Dog()
