@@ -448,8 +448,7 @@ namespace UpdateTKSoftware
             WriteToConsoleAndLog("Start script " + ScriptName);
             
             // КОМАНДА ЗАПУСКА КОМАНДНОЙ СТРОКИ В WINDOWS CE
-            System.Boolean b = CreateProcess("cmd.exe","/c " + ScriptName, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, IntPtr.Zero, si, pi);
-            if (b == false)
+            if (!CreateProcess("cmd.exe","/c " + ScriptName, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, IntPtr.Zero, si, pi))
             {
                 WriteToConsoleAndLog("Start script failed");
                 return;
